@@ -229,7 +229,7 @@ namespace LorroTia.EnchantingSatchel
             PrefabManager.OnVanillaPrefabsAvailable -= RegisterItem;
             ItemManager.OnItemsRegistered -= VerifyRegistration;
             Config.SettingChanged -= OnSettingChanged;
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
             if (instance == this) instance = null;
         }
 
