@@ -113,6 +113,7 @@ namespace LorroTia.EnchantingSatchel.Tests
             Assert.Equal(("DustMagic", 10), (dropped.m_itemData.m_dropPrefab.name, dropped.m_itemData.m_stack));
             Assert.Equal(10, Bag.GetItemAt(0, 0).m_stack);
             Assert.Equal(10, Saved.StackTotal);
+            Assert.Contains("Dropped 10 DustMagic directly from bag", Log.ToString());
         }
 
         [Fact]

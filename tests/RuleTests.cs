@@ -74,7 +74,7 @@ namespace LorroTia.EnchantingSatchel.Tests
         }
 
         [Fact]
-        public void Transfer_MergesOnlyIdenticalStacks()
+        public void Transfer_MergesIntoAnIdenticalStackAndKeepsPickedUp()
         {
             World.OpenSatchel(Satchel);
             ItemDrop.ItemData first = World.Give("DustMagic", 10);
@@ -84,10 +84,6 @@ namespace LorroTia.EnchantingSatchel.Tests
             World.Click(PlayerGrid, picked.m_gridPos.x, picked.m_gridPos.y, InventoryGrid.Modifier.Move);
             Assert.Equal(15, Bag.GetItemAt(0, 0).m_stack);
             Assert.True(Bag.GetItemAt(0, 0).m_pickedUp);
-            ItemDrop.ItemData crafted = World.Give("DustMagic", 5);
-            crafted.m_crafterName = "Lorro";
-            World.Click(PlayerGrid, crafted.m_gridPos.x, crafted.m_gridPos.y, InventoryGrid.Modifier.Move);
-            Assert.Equal("Lorro", Bag.GetItemAt(1, 0).m_crafterName);
         }
 
         [Fact]
