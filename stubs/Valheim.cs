@@ -46,7 +46,7 @@ public class ItemDrop : MonoBehaviour
         public float GetWeight() => m_shared.m_weight * m_stack;
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Math.Min(m_variant, m_shared.m_icons.Length - 1)] : null;
 
-        public enum ItemType { None, Material, Misc }
+        public enum ItemType { Material, Misc }
 
         public class SharedData
         {
@@ -65,7 +65,7 @@ public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new();
     private readonly int m_width, m_height;
-    public string m_name;
+    private readonly string m_name;
     public Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
