@@ -7,7 +7,6 @@ using LorroTia.EnchantingSatchel.Example;
 
 using var world = new World();
 ItemDrop.ItemData satchel = world.Give(Plugin.PrefabName, 1), dust = world.Give("DustMagic", 20), wood = world.Give("Wood", 10);
-world.Give("RunestoneEpic", 3);
 world.Player.EquipItem(satchel);
 InventoryGrid playerGrid = world.Gui.m_playerGrid, bagGrid = world.Gui.m_containerGrid;
 

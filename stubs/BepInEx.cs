@@ -130,7 +130,7 @@ namespace BepInEx.Configuration
             string section = "";
             foreach (string line in File.ReadAllLines(configPath).Select(l => l.Trim()))
                 if (line.StartsWith('[') && line.EndsWith(']')) section = line[1..^1];
-                else if (line.Contains('=') && !line.StartsWith('#')) saved[new ConfigDefinition(section, line[..line.IndexOf('=')].Trim())] = line[(line.IndexOf('=') + 1)..].Trim();
+                else if (line.Split('=', 2) is [var key, var value] && !line.StartsWith('#')) saved[new ConfigDefinition(section, key.Trim())] = value.Trim();
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(section, key, defaultValue, new ConfigDescription(description));

@@ -173,7 +173,8 @@ public class Humanoid : MonoBehaviour
     {
         if (amount <= 0 || !inventory.ContainsItem(item)) return false;
         if (item.m_equipped) UnequipItem(item);
-        ItemDrop.DropItem(item, Math.Min(amount, item.m_stack), transform.position + transform.forward, transform.rotation);
+        amount = Math.Min(amount, item.m_stack);
+        ItemDrop.DropItem(item, amount, transform.position + transform.forward, transform.rotation);
         inventory.RemoveItem(item, amount);
         return true;
     }
