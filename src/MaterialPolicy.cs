@@ -16,8 +16,8 @@ namespace LorroTia.EnchantingSatchel
             Allowed.Clear();
 
             foreach (string kind in new[] { "Shard", "Runestone", "Dust", "Essence", "Reagent", "EtchedRunestone" })
-                foreach (string category in new[] { "Magic", "Rare", "Epic", "Legendary", "Mythic", "Ancient" })
-                    AddRegistered(kind + category);
+                foreach (string rarity in new[] { "Magic", "Rare", "Epic", "Legendary", "Mythic", "Ancient" })
+                    AddRegistered(kind + rarity);
 
             foreach (var entry in EpicLoot.ShardStones.Shards.ShardDefinitions.ShardEffects)
                 if (entry.Value.Rarities != null)

@@ -52,8 +52,8 @@ namespace LorroTia.EnchantingSatchel
                     // still owns the zdo at this point, remove only the routed item.
                     if (completed.WorldObject)
                     {
-                        var zdo = completed.WorldObject.GetComponent<ZNetView>();
-                        if (!zdo || zdo.IsValid()) completed.Receipt.Rollback();
+                        var netView = completed.WorldObject.GetComponent<ZNetView>();
+                        if (!netView || netView.IsValid()) completed.Receipt.Rollback();
                     }
                 }
                 Plugin.Trace($"World pickup completed after satchel routing: success={__result}, exception={__exception != null}.");
