@@ -59,8 +59,7 @@ namespace LorroTia.EnchantingSatchel
             Config.SettingChanged += OnSettingChanged;
 
             var locales = LocalizationManager.Instance.GetLocalization();
-            string english = "English";
-            locales.AddTranslation(ref english,
+            locales.AddTranslation("English",
                 new Dictionary<string, string>
                 {
                     ["dl_enchanting_satchel_name"] = "Enchanting Satchel",

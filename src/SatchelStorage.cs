@@ -56,8 +56,7 @@ internal static class SatchelStorage {
     if (cache.State != null) Owners.Remove(cache.State.Inventory);
     cache.State = null; cache.Initialized = true; cache.Raw = raw ?? ""; cache.Error = null;
     try {
-      StorageEnvelope decoded = raw != null ? StorageEnvelope.Decode(raw) : new StorageEnvelope { Columns = Columns, Rows = Rows };
-      StorageEnvelope envelope = decoded;
+      StorageEnvelope envelope = raw != null ? StorageEnvelope.Decode(raw) : new StorageEnvelope { Columns = Columns, Rows = Rows };
       Inventory inventory = new Inventory("Enchanting Satchel", null, envelope.Columns, envelope.Rows);
       if (raw != null) {
         ZPackage package = new ZPackage(envelope.InventoryBytes);

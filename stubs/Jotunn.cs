@@ -54,7 +54,7 @@ namespace Jotunn.Entities
     public class CustomLocalization
     {
         private readonly Dictionary<string, Dictionary<string, string>> translations = new();
-        public void AddTranslation(ref string language, Dictionary<string, string> tokens)
+        public void AddTranslation(in string language, Dictionary<string, string> tokens)
         {
             if (!translations.TryGetValue(language, out var known)) translations[language] = known = new();
             foreach (var pair in tokens) known[pair.Key] = pair.Value;
