@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -151,7 +152,7 @@ namespace LorroTia.EnchantingSatchel
             }
             else
             {
-                Trace($"Jotunn accepted the item. Registering the AzuEPI equipment slot by exact prefab name.");
+                Trace("Jotunn accepted the item. Registering the AzuEPI equipment slot by exact prefab name.");
                 if (!AzuEPI.API.AddSlot(SlotName, PrefabName, -1))
                     throw new InvalidOperationException("AzuEPI rejected the dedicated satchel equipment slot.");
             }
@@ -267,11 +268,11 @@ namespace LorroTia.EnchantingSatchel
     [HarmonyPatch]
     internal static class RecyclerCompatibility
     {
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<MethodBase> TargetMethods()
         {
-            var type = HarmonyLib.AccessTools.TypeByName("Recycle_N_Reclaim.GamePatches.Utils");
+            var type = AccessTools.TypeByName("Recycle_N_Reclaim.GamePatches.Utils");
             if (type == null) yield break;
-            var method = HarmonyLib.AccessTools.Method(type, "InventoryRecycleItem");
+            var method = AccessTools.Method(type, "InventoryRecycleItem");
             if (method == null)
                 Plugin.Error("Recycle_N_Reclaim is present but its inventory-recycling hook was not found. Filled satchel recycling is not verified.");
             else yield return method;
@@ -279,9 +280,9 @@ namespace LorroTia.EnchantingSatchel
 
         internal static void LogRegistration()
         {
-            var type = HarmonyLib.AccessTools.TypeByName("Recycle_N_Reclaim.GamePatches.Utils");
-            var method = type == null ? null : HarmonyLib.AccessTools.Method(type, "InventoryRecycleItem");
-            var info = method == null ? null : HarmonyLib.Harmony.GetPatchInfo(method);
+            var type = AccessTools.TypeByName("Recycle_N_Reclaim.GamePatches.Utils");
+            var method = type == null ? null : AccessTools.Method(type, "InventoryRecycleItem");
+            var info = method == null ? null : Harmony.GetPatchInfo(method);
             if (info?.Owners.Contains(Plugin.PluginGuid) == true)
                 Plugin.Trace("Registered filled-satchel protection for Recycle_N_Reclaim inventory recycling.");
         }
