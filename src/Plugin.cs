@@ -183,7 +183,7 @@ namespace LorroTia.EnchantingSatchel
             }
             else
             {
-                Trace($"Dedicated equipment slot verified at index {slotIndex}. In-game equip behavior still needs testing.");
+                Trace($"Dedicated equipment slot verified at index {slotIndex}.");
             }
             MaterialPolicy.Refresh();
             foreach (string ingredient in new[] { "Raspberry", "Blueberries", "LeatherScraps", "DustEpic" })
